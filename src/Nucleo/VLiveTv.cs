@@ -204,6 +204,7 @@ public sealed class FichaSerie
     public string Estreno { get; set; } = "";
     public string Nota { get; set; } = "";
     public string Clasificacion { get; set; } = "";
+    public string Trailer { get; set; } = "";
     public List<Temporada> Temporadas { get; } = new();
 }
 
@@ -268,4 +269,295 @@ public sealed class DetallesApp
     public int Tema { get; set; } = 1;
     public List<DnsPanel> Portales { get; } = new();
     public List<Notificacion> Notificaciones { get; } = new();
+}
+
+/// <summary>
+/// El cliente Xtream Codes del perfil: player_api.php con usuario, contraseña y acción.
+/// </summary>
+public sealed class VLiveTv
+{
+    internal static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(25) };
+
+    private readonly Perfil _perfil;
+
+    public VLiveTv(Perfil perfil) => _perfil = perfil;
+
+    private string Url(string accion, string extra = "") =>
+        $"{_perfil.UrlApi}?username={Uri.EscapeDataString(_perfil.Usuario)}&password={Uri.EscapeDataString(_perfil.Clave)}"
+        + (accion.Length > 0 ? "&action=" + accion : "") + extra;
+
+    private static async Task<JsonElement?> Pedir(string url)
+    {
+        try
+        {
+            using var respuesta = await Http.GetAsync(url);
+            if (!respuesta.IsSuccessStatusCode) return null;
+            var texto = await respuesta.Content.ReadAsStringAsync();
+            return JsonDocument.Parse(texto).RootElement.Clone();
+        }
+        catch { return null; }
+    }
+
+    /// <summary>null sin conexión; la cuenta rechazada o caducada vuelve con su estado.</summary>
+    public async Task<InfoCuenta?> CuentaAsync()
+    {
+        HttpResponseMessage respuesta;
+        string texto;
+        try
+        {
+            respuesta = await Http.GetAsync(Url(""));
+            texto = await respuesta.Content.ReadAsStringAsync();
+        }
+        catch { return null; }
+        // 401/403 o un cuerpo que no es la cuenta: el servidor responde, pero no deja entrar.
+        if ((int)respuesta.StatusCode >= 500) return null;
+        var cuenta = new InfoCuenta();
+        JsonElement u;
+        try { u = JsonDocument.Parse(texto).RootElement.GetProperty("user_info"); }
+        catch { return cuenta; }
+        cuenta.Usuario = Texto(u, "username");
+        cuenta.Estado = Texto(u, "status");
+        cuenta.Mensaje = Texto(u, "message");
+        cuenta.FechaExpira = Texto(u, "exp_date");
+        cuenta.EsPrueba = Numero(u, "is_trial") == 1;
+        cuenta.ConexionesActivas = Texto(u, "active_cons", "0");
+        cuenta.MaxConexiones = Texto(u, "max_connections", "0");
+        if (u.TryGetProperty("allowed_output_formats", out var formatos) && formatos.ValueKind == JsonValueKind.Array)
+            _perfil.FormatosPermitidos = formatos.EnumerateArray().Select(f => Texto(f)).Where(f => f.Length > 0).ToList();
+        return cuenta;
+    }
+
+    public Task<List<Categoria>> CategoriasLiveAsync() => Categorias("get_live_categories");
+    public Task<List<Categoria>> CategoriasPeliculasAsync() => Categorias("get_vod_categories");
+    public Task<List<Categoria>> CategoriasSeriesAsync() => Categorias("get_series_categories");
+
+    private async Task<List<Categoria>> Categorias(string accion)
+    {
+        var lista = await Lista(accion);
+        return lista?.Select((c, i) => new Categoria { Id = Texto(c, "category_id"), Nombre = Texto(c, "category_name"), Orden = i }).ToList() ?? throw Fallo(accion);
+    }
+
+    public async Task<List<Canal>> CanalesAsync()
+    {
+        var lista = await Lista("get_live_streams") ?? throw Fallo("get_live_streams");
+        return lista.Select(c => new Canal
+        {
+            StreamId = Texto(c, "stream_id"),
+            Nombre = Texto(c, "name"),
+            Logo = Texto(c, "stream_icon"),
+            CategoriaId = Texto(c, "category_id"),
+            EpgId = Texto(c, "epg_channel_id"),
+            Numero = Texto(c, "num"),
+            TieneArchivo = Numero(c, "tv_archive") == 1,
+            DiasArchivo = (int)Numero(c, "tv_archive_duration"),
+            Tipo = Texto(c, "stream_type"),
+        }).ToList();
+    }
+
+    public async Task<List<Pelicula>> PeliculasAsync()
+    {
+        var lista = await Lista("get_vod_streams") ?? throw Fallo("get_vod_streams");
+        return lista.Select(p => new Pelicula
+        {
+            StreamId = Texto(p, "stream_id"),
+            Nombre = Texto(p, "name"),
+            Poster = Texto(p, "stream_icon"),
+            CategoriaId = Texto(p, "category_id"),
+            Nota = Texto(p, "rating"),
+            Extension = Texto(p, "container_extension", "mp4"),
+            Agregado = Texto(p, "added"),
+            TmdbId = Texto(p, "tmdb"),
+        }).ToList();
+    }
+
+    public async Task<List<Serie>> SeriesAsync()
+    {
+        var lista = await Lista("get_series") ?? throw Fallo("get_series");
+        return lista.Select(s => new Serie
+        {
+            SeriesId = Texto(s, "series_id"),
+            Nombre = Texto(s, "name"),
+            Poster = Texto(s, "cover"),
+            CategoriaId = Texto(s, "category_id"),
+            Nota = Texto(s, "rating"),
+            Agregado = Texto(s, "last_modified"),
+            Sinopsis = Texto(s, "plot"),
+            Genero = Texto(s, "genre"),
+            Reparto = Texto(s, "cast"),
+            Director = Texto(s, "director"),
+            Estreno = Texto(s, "releaseDate"),
+        }).ToList();
+    }
+
+    public async Task<FichaPelicula?> FichaPeliculaAsync(string id)
+    {
+        var raiz = await Pedir(Url("get_vod_info", "&vod_id=" + Uri.EscapeDataString(id)));
+        if (raiz is not { ValueKind: JsonValueKind.Object } r || !r.TryGetProperty("info", out var i) || i.ValueKind != JsonValueKind.Object) return null;
+        r.TryGetProperty("movie_data", out var datos);
+        var ficha = new FichaPelicula
+        {
+            Nombre = Texto(i, "name").Length > 0 ? Texto(i, "name") : Texto(datos, "name"),
+            Poster = Texto(i, "movie_image"),
+            Sinopsis = Texto(i, "plot"),
+            Reparto = Texto(i, "cast"),
+            Director = Texto(i, "director"),
+            Genero = Texto(i, "genre"),
+            Estreno = Texto(i, "releasedate"),
+            Duracion = Texto(i, "duration"),
+            Nota = Texto(i, "rating"),
+            Trailer = Texto(i, "youtube_trailer"),
+            TmdbId = Texto(i, "tmdb_id"),
+            Extension = Texto(datos, "container_extension", "mp4"),
+            Clasificacion = Texto(i, "mpaa_rating"),
+        };
+        ficha.Galeria.AddRange(Fondos(i));
+        ficha.Fondo = ficha.Galeria.FirstOrDefault() ?? "";
+        return ficha;
+    }
+
+    public async Task<FichaSerie?> FichaSerieAsync(string id)
+    {
+        var raiz = await Pedir(Url("get_series_info", "&series_id=" + Uri.EscapeDataString(id)));
+        if (raiz is not { ValueKind: JsonValueKind.Object } r || !r.TryGetProperty("info", out var i) || i.ValueKind != JsonValueKind.Object) return null;
+        var ficha = new FichaSerie
+        {
+            Nombre = Texto(i, "name"),
+            Poster = Texto(i, "cover"),
+            Fondo = Fondos(i).FirstOrDefault() ?? "",
+            Sinopsis = Texto(i, "plot"),
+            Reparto = Texto(i, "cast"),
+            Director = Texto(i, "director"),
+            Genero = Texto(i, "genre"),
+            Estreno = Texto(i, "releaseDate"),
+            Nota = Texto(i, "rating"),
+            Clasificacion = Texto(i, "mpaa_rating"),
+            Trailer = Texto(i, "youtube_trailer"),
+        };
+        var nombres = new Dictionary<string, string>();
+        if (r.TryGetProperty("seasons", out var temporadas) && temporadas.ValueKind == JsonValueKind.Array)
+            foreach (var t in temporadas.EnumerateArray()) nombres[Texto(t, "season_number")] = Texto(t, "name");
+        // episodes llega como objeto por temporada o, en algunos paneles, como lista de listas.
+        if (r.TryGetProperty("episodes", out var episodios) && episodios.ValueKind is JsonValueKind.Object or JsonValueKind.Array)
+        {
+            var grupos = episodios.ValueKind == JsonValueKind.Object
+                ? episodios.EnumerateObject().Select(p => (p.Name, p.Value))
+                : episodios.EnumerateArray().Select(v => ("", v));
+            foreach (var (numero, lista) in grupos)
+            {
+                if (lista.ValueKind != JsonValueKind.Array) continue;
+                foreach (var e in lista.EnumerateArray())
+                {
+                    e.TryGetProperty("info", out var info);
+                    var episodio = new Episodio
+                    {
+                        Id = Texto(e, "id"),
+                        Titulo = Texto(e, "title"),
+                        Temporada = Texto(e, "season", numero),
+                        NumeroEpisodio = Texto(e, "episode_num"),
+                        Extension = Texto(e, "container_extension", "mp4"),
+                        Miniatura = Texto(info, "movie_image"),
+                        Sinopsis = Texto(info, "plot"),
+                        Duracion = Texto(info, "duration"),
+                        Nota = Texto(info, "rating"),
+                    };
+                    var temporada = ficha.Temporadas.FirstOrDefault(x => x.Numero == episodio.Temporada);
+                    if (temporada == null)
+                    {
+                        temporada = new Temporada { Numero = episodio.Temporada, Nombre = nombres.GetValueOrDefault(episodio.Temporada, "") };
+                        ficha.Temporadas.Add(temporada);
+                    }
+                    temporada.Episodios.Add(episodio);
+                }
+            }
+        }
+        return ficha;
+    }
+
+    /// <summary>Lo que emite ahora y lo que sigue.</summary>
+    public Task<List<ProgramaEpg>> EpgAsync(Canal canal) =>
+        Programas(Url("get_short_epg", "&stream_id=" + Uri.EscapeDataString(canal.StreamId)));
+
+    /// <summary>La tabla completa del canal; TieneArchivo marca lo que se puede ver atrasado.</summary>
+    public Task<List<ProgramaEpg>> ArchivoAsync(Canal canal) =>
+        Programas(Url("get_simple_data_table", "&stream_id=" + Uri.EscapeDataString(canal.StreamId)));
+
+    private static async Task<List<ProgramaEpg>> Programas(string url)
+    {
+        var raiz = await Pedir(url);
+        if (raiz is not { ValueKind: JsonValueKind.Object } r || !r.TryGetProperty("epg_listings", out var lista) || lista.ValueKind != JsonValueKind.Array)
+            return [];
+        return lista.EnumerateArray().Select(p => new ProgramaEpg
+        {
+            Id = Texto(p, "id"),
+            Titulo = Base64(Texto(p, "title")),
+            Descripcion = Base64(Texto(p, "description")),
+            Inicio = Momento(p, "start_timestamp", "start"),
+            Fin = Momento(p, "stop_timestamp", "end"),
+            TieneArchivo = Numero(p, "has_archive") == 1,
+        }).OrderBy(p => p.Inicio).ToList();
+    }
+
+    public string UrlCanal(Canal canal)
+    {
+        var ext = _perfil.FormaCanal.Length > 0 ? _perfil.FormaCanal : _perfil.FormatosPermitidos.FirstOrDefault() ?? "ts";
+        return $"{_perfil.UrlBase}live/{_perfil.Usuario}/{_perfil.Clave}/{canal.StreamId}.{ext}";
+    }
+
+    public string UrlPelicula(string id, string ext) => $"{_perfil.UrlBase}movie/{_perfil.Usuario}/{_perfil.Clave}/{id}.{ext}";
+
+    public string UrlEpisodio(string id, string ext) => $"{_perfil.UrlBase}series/{_perfil.Usuario}/{_perfil.Clave}/{id}.{ext}";
+
+    public string UrlArchivo(Canal canal, ProgramaEpg programa)
+    {
+        var minutos = Math.Max(1, (int)Math.Ceiling((programa.Fin - programa.Inicio).TotalMinutes));
+        return $"{_perfil.UrlBase}timeshift/{_perfil.Usuario}/{_perfil.Clave}/{minutos}/{programa.Inicio:yyyy-MM-dd:HH-mm}/{canal.StreamId}.ts";
+    }
+
+    private async Task<List<JsonElement>?> Lista(string accion)
+    {
+        var raiz = await Pedir(Url(accion));
+        return raiz is { ValueKind: JsonValueKind.Array } r ? r.EnumerateArray().ToList() : null;
+    }
+
+    private static HttpRequestException Fallo(string accion) => new($"El servidor no respondió a {accion}");
+
+    private static IEnumerable<string> Fondos(JsonElement info)
+    {
+        if (!info.TryGetProperty("backdrop_path", out var fondos)) return [];
+        if (fondos.ValueKind == JsonValueKind.String) return Texto(fondos).Length > 0 ? [Texto(fondos)] : [];
+        return fondos.ValueKind == JsonValueKind.Array ? fondos.EnumerateArray().Select(f => Texto(f)).Where(f => f.Length > 0).ToList() : [];
+    }
+
+    /// <summary>Xtream manda números como número o como texto, y nulls: todo se lee como texto.</summary>
+    private static string Texto(JsonElement e, string nombre, string siNo = "")
+    {
+        if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(nombre, out var v)) return siNo;
+        var texto = Texto(v);
+        return texto.Length > 0 ? texto : siNo;
+    }
+
+    private static string Texto(JsonElement v) => v.ValueKind switch
+    {
+        JsonValueKind.String => v.GetString() ?? "",
+        JsonValueKind.Number => v.GetRawText(),
+        JsonValueKind.True => "1",
+        JsonValueKind.False => "0",
+        _ => "",
+    };
+
+    private static long Numero(JsonElement e, string nombre) =>
+        double.TryParse(Texto(e, nombre), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var n) ? (long)n : 0;
+
+    private static DateTime Momento(JsonElement p, string marca, string texto)
+    {
+        var segundos = Numero(p, marca);
+        if (segundos > 0) return DateTimeOffset.FromUnixTimeSeconds(segundos).LocalDateTime;
+        return DateTime.TryParse(Texto(p, texto), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d) ? d : default;
+    }
+
+    private static string Base64(string texto)
+    {
+        try { return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(texto)); }
+        catch { return texto; }
+    }
 }
