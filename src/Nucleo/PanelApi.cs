@@ -44,11 +44,7 @@ public static class Avisos
     /// <param name="recargar">false usa lo que se trajo la última vez, si ya se trajo algo.</param>
     public static async Task<List<Notificacion>> PendientesAsync(bool recargar)
     {
-        if (recargar || _ultimos == null)
-        {
-            var detalles = await PanelApi.DetallesAsync();
-            if (detalles != null) _ultimos = detalles.Notificaciones;
-        }
+        if (recargar || _ultimos == null) _ultimos = (await PanelApi.DetallesAsync())?.Notificaciones ?? [];
         var ocultos = Almacen.Ajustes.AvisosOcultos;
         return (_ultimos ?? []).Where(n => !ocultos.Contains(n.Id)).ToList();
     }
