@@ -1,3 +1,4 @@
+using System.IO;
 namespace AllTv.App.Nucleo;
 
 public sealed class Recordatorio

@@ -1,3 +1,4 @@
+using System.IO;
 using YoutubeExplode;
 using YoutubeExplode.Videos;
 using YoutubeExplode.Videos.Streams;

@@ -1,0 +1,54 @@
+using System.IO;
+using System.Net.Http;
+using System.Windows.Controls;
+using System.Windows.Media.Imaging;
+
+namespace AllTv.App.Controles;
+
+/// <summary>Una imagen de una dirección http(s) o de un archivo, cargada fuera del hilo de la ventana.</summary>
+public sealed class ImagenRemota : Image
+{
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
+    private string _url = "";
+
+    /// <summary>0 decodifica a su tamaño.</summary>
+    public int AnchoDecodificado { get; set; }
+
+    public string Url
+    {
+        get => _url;
+        set
+        {
+            value ??= "";
+            if (value == _url) return;
+            _url = value;
+            Source = null;
+            if (value.Length > 0) _ = Cargar(value);
+        }
+    }
+
+    private async Task Cargar(string url)
+    {
+        int ancho = AnchoDecodificado;
+        BitmapImage? imagen = await Task.Run(async () =>
+        {
+            try
+            {
+                byte[] datos = url.StartsWith("http", StringComparison.OrdinalIgnoreCase)
+                    ? await Http.GetByteArrayAsync(url)
+                    : await File.ReadAllBytesAsync(url.StartsWith("file:") ? new Uri(url).LocalPath : url);
+                var bitmap = new BitmapImage();
+                bitmap.BeginInit();
+                bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                if (ancho > 0) bitmap.DecodePixelWidth = ancho;
+                bitmap.StreamSource = new MemoryStream(datos);
+                bitmap.EndInit();
+                bitmap.Freeze();
+                return bitmap;
+            }
+            catch { return null; }
+        });
+        // Si mientras tanto pidieron otra, esta ya no vale.
+        if (imagen != null && url == _url) Source = imagen;
+    }
+}
