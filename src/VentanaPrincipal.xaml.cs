@@ -87,7 +87,7 @@ public partial class VentanaPrincipal : Window
         else if (perfiles.Count == 1)
             Navegador.Reemplazar(new PantallaCarga(perfiles[0]));
         else if (perfiles.Count > 1)
-            Navegador.Reemplazar(new PantallaUsuarios(ultimoArranque: true));
+            Navegador.Reemplazar(new PantallaUsuarios(esElInicio: true));
         else
             Navegador.Reemplazar(new PantallaEntrada());
 

@@ -197,7 +197,7 @@ public partial class PantallaInicio : UserControl, IPantallaQueVuelve
             // Names are compared without case after trimming. "Drama" as a film category and
             // "drama" as a series category produce a single pill, pointing at whichever list came
             // first in the interleaving.
-            if (nombre.Length == 0 || !puestas.Add(nombre)) return;
+            if (TiraCategorias.Children.Count >= 24 || nombre.Length == 0 || !puestas.Add(nombre)) return;
             // A name already added to the set still counts as used even when it is hidden here. A
             // later duplicate of it stays out as well.
             if (Adultos.Activo && Adultos.EsCategoria(nombre)) return;
@@ -213,8 +213,6 @@ public partial class PantallaInicio : UserControl, IPantallaQueVuelve
         {
             if (i < pelis.Count) Agregar(pelis[i], TipoContenido.Peliculas);
             if (i < series.Count) Agregar(series[i], TipoContenido.Series);
-            // The cap is checked after each film/series pair, so the strip can end at 25 pills
-            // when the 24th is a film and a series follows it.
             if (TiraCategorias.Children.Count >= 24) break;
         }
     }
@@ -359,11 +357,11 @@ public partial class PantallaInicio : UserControl, IPantallaQueVuelve
 
     private void AlPulsarRadio(object remitente, RoutedEventArgs e) => Navegador.Ir(new PantallaRadio());
 
-    private void AlPulsarPerfil(object remitente, RoutedEventArgs e) => Navegador.Ir(new PantallaPerfil());
+    private void AlPulsarPerfil(object remitente, RoutedEventArgs e) { MenuPerfil.IsOpen = false; Navegador.Ir(new PantallaPerfil()); }
 
     private void AlPulsarSalir(object remitente, RoutedEventArgs e) => Navegador.Ir(new PantallaUsuarios(false));
 
-    private void AlPulsarAjustes(object remitente, RoutedEventArgs e) => Navegador.Ir(new PantallaAjustes());
+    private void AlPulsarAjustes(object remitente, RoutedEventArgs e) { MenuPerfil.IsOpen = false; Navegador.Ir(new PantallaAjustes()); }
 
     private void AlPulsarEpg(object remitente, MouseButtonEventArgs e) => Navegador.Ir(new PantallaEpg());
 

@@ -21,7 +21,7 @@ public partial class PantallaOpciones : UserControl
     private void AlPulsarXtream(object remitente, RoutedEventArgs e) => Navegador.Atras();
 
     // "Código de activación" (Codigoactivacion).
-    private void AlPulsarCodigo(object remitente, RoutedEventArgs e) => Navegador.Ir(new PantallaCodigo());
+    private void AlPulsarCodigo(object remitente, RoutedEventArgs e) => Navegador.Ir(new PantallaPerfilCodigo());
 
     // "Usuarios" (Users).
     private void AlPulsarUsuarios(object remitente, RoutedEventArgs e) => Navegador.Ir(new PantallaUsuarios(false));

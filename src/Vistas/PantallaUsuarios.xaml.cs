@@ -225,6 +225,8 @@ public partial class PantallaUsuarios : UserControl, IPantallaQueVuelve
         Navegador.Reemplazar(new PantallaEntrada());
     }
 
+    private void AlPulsarOpciones(object remitente, RoutedEventArgs e) => Navegador.Ir(new PantallaOpciones());
+
     private void AlPulsarNuevo(object remitente, RoutedEventArgs e) => Navegador.Ir(new PantallaEditarPerfil(null));
 
     private void AlPulsarNuevoConCodigo(object remitente, RoutedEventArgs e) =>
