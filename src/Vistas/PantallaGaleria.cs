@@ -11,7 +11,7 @@ namespace AllTv.App.Vistas;
 /// Galería de una ficha: las imágenes en cuadrícula y, al pulsarlas, una
 /// imagen más grande con flechas para recorrerlas.
 /// </summary>
-public sealed class PantallaGaleria : UserControl
+public sealed class PantallaGaleria : UserControl, IPantallaConAtras
 {
     private readonly List<string> _imagenes;
     private readonly Grid _visor = new Grid { Visibility = Visibility.Collapsed };
@@ -186,6 +186,14 @@ public sealed class PantallaGaleria : UserControl
     private void Cerrar() => _visor.Visibility = Visibility.Collapsed;
 
     private bool Abierto => _visor.Visibility == Visibility.Visible;
+
+    /// <summary>La ventana toma Escape antes que la galería: con el visor abierto, lo cierra.</summary>
+    public bool ManejaAtras()
+    {
+        if (!Abierto) return false;
+        Cerrar();
+        return true;
+    }
 
     // Con el visor abierto, "atrás" lo cierra en lugar de salir de la galería.
     private void Salir()
