@@ -40,9 +40,9 @@ public sealed class Ecualizador : StackPanel
             Children.Add(barra);
         }
 
-        // Unloading stops the animations, but _animando keeps its value, so setting Sonando to
-        // true again after a reload returns early without restarting.
+        // Unloading stops the animations; loading again restarts them while it is still playing.
         Unloaded += (_, _) => Parar();
+        Loaded += (_, _) => { if (_animando) Arrancar(); };
     }
 
     public Brush Color
