@@ -13,6 +13,8 @@ public static class RadioServicio
 {
     private static readonly Lazy<LibVLC?> _motor = new(CrearMotor);
     private static MediaPlayer? _reproductor;
+    /// <summary>Vive mientras suena: de ella llega el título de la canción.</summary>
+    private static Media? _media;
     private static List<EmisoraRadio> _lista = [];
     private static int _indice;
 
@@ -94,7 +96,9 @@ public static class RadioServicio
         {
             if (e.MetadataType == MetadataType.NowPlaying) Poner(cancion: media.Meta(MetadataType.NowPlaying) ?? "");
         };
-        Task.Run(() => { r.Play(media); media.Dispose(); });
+        var anterior = _media;
+        _media = media;
+        Task.Run(() => { r.Play(media); anterior?.Dispose(); });
         Poner(estado: "Conectando…");
     }
 

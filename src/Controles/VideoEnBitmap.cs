@@ -13,15 +13,7 @@ namespace AllTv.App.Controles;
 /// </summary>
 public sealed class VideoEnBitmap : Image
 {
-    private MediaPlayer? _reproductor;
-    private readonly MediaPlayer.LibVLCVideoFormatCb _formato;
-    private readonly MediaPlayer.LibVLCVideoCleanupCb _limpiar;
-    private readonly MediaPlayer.LibVLCVideoLockCb _bloquear;
-    private readonly MediaPlayer.LibVLCVideoDisplayCb _mostrar;
-    private readonly object _cerrojo = new();
-    private IntPtr _bufer;
-    private int _ancho, _alto, _paso;
-    private bool _pintando;
+    private Salida? _salida;
     private WriteableBitmap? _bitmap;
     private bool _silenciado;
 
@@ -33,10 +25,6 @@ public sealed class VideoEnBitmap : Image
     public VideoEnBitmap()
     {
         Stretch = Stretch.Uniform;
-        _formato = Formato;
-        _limpiar = Limpiar;
-        _bloquear = Bloquear;
-        _mostrar = Mostrar;
         Unloaded += (_, _) => Parar();
     }
 
@@ -45,24 +33,24 @@ public sealed class VideoEnBitmap : Image
     public bool Silenciado
     {
         get => _silenciado;
-        set { _silenciado = value; if (_reproductor != null) _reproductor.Mute = value; }
+        set { _silenciado = value; if (_salida != null) _salida.Reproductor.Mute = value; }
     }
 
-    public bool Pausado => _reproductor?.State == VLCState.Paused;
+    public bool Pausado => _salida?.Reproductor.State == VLCState.Paused;
 
     /// <summary>Milisegundos vistos y duración; 0 en directo.</summary>
-    public long Tiempo => _reproductor?.Time ?? 0;
-    public long Largo => _reproductor?.Length ?? 0;
+    public long Tiempo => _salida?.Reproductor.Time ?? 0;
+    public long Largo => _salida?.Reproductor.Length ?? 0;
 
     public void Pausar(bool pausar)
     {
-        var r = _reproductor;
+        var r = _salida?.Reproductor;
         if (r != null) Task.Run(() => r.SetPause(pausar));
     }
 
     public void Ir(long milisegundos)
     {
-        if (_reproductor != null) _reproductor.Time = Math.Max(0, milisegundos);
+        if (_salida != null) _salida.Reproductor.Time = Math.Max(0, milisegundos);
     }
 
     public void Reproducir(string url, bool silenciado, string? subtitulo)
@@ -71,12 +59,11 @@ public sealed class VideoEnBitmap : Image
         var motor = RadioServicio.Motor;
         if (motor == null) { Dispatcher.BeginInvoke(() => Fallo?.Invoke()); return; }
         _silenciado = silenciado;
-        var r = new MediaPlayer(motor);
-        r.SetVideoFormatCallbacks(_formato, _limpiar);
-        r.SetVideoCallbacks(_bloquear, null, _mostrar);
-        r.EndReached += (_, _) => Dispatcher.BeginInvoke(() => { if (_reproductor == r) Termino?.Invoke(); });
-        r.EncounteredError += (_, _) => Dispatcher.BeginInvoke(() => { if (_reproductor == r) Fallo?.Invoke(); });
-        _reproductor = r;
+        var salida = new Salida(this, new MediaPlayer(motor));
+        var r = salida.Reproductor;
+        r.EndReached += (_, _) => Dispatcher.BeginInvoke(() => { if (_salida == salida) Termino?.Invoke(); });
+        r.EncounteredError += (_, _) => Dispatcher.BeginInvoke(() => { if (_salida == salida) Fallo?.Invoke(); });
+        _salida = salida;
         var uri = System.IO.File.Exists(url) ? new Uri(System.IO.Path.GetFullPath(url)) : new Uri(url);
         Task.Run(() =>
         {
@@ -89,73 +76,102 @@ public sealed class VideoEnBitmap : Image
 
     public void Parar()
     {
-        var r = _reproductor;
-        _reproductor = null;
+        var salida = _salida;
+        _salida = null;
         HayImagen = false;
         Source = null;
         _bitmap = null;
-        if (r == null) return;
-        // Stop espera al hilo de vídeo: fuera del hilo de la ventana, y el búfer se suelta después.
+        if (salida == null) return;
+        // Stop espera al hilo de vídeo: fuera del hilo de la ventana. Cada salida suelta su búfer.
         Task.Run(() =>
         {
-            r.Stop();
-            r.Dispose();
+            salida.Reproductor.Stop();
+            salida.Reproductor.Dispose();
         });
     }
 
-    private uint Formato(ref IntPtr opaco, IntPtr chroma, ref uint ancho, ref uint alto, ref uint pasos, ref uint lineas)
+    private void Pintar(Salida salida)
     {
-        Marshal.Copy("RV32"u8.ToArray(), 0, chroma, 4);
-        lock (_cerrojo)
+        lock (salida)
         {
-            _ancho = (int)ancho;
-            _alto = (int)alto;
-            _paso = _ancho * 4;
-            pasos = (uint)_paso;
-            lineas = alto;
-            if (_bufer != IntPtr.Zero) Marshal.FreeHGlobal(_bufer);
-            _bufer = Marshal.AllocHGlobal(_paso * _alto);
-        }
-        return 1;
-    }
-
-    private void Limpiar(ref IntPtr opaco)
-    {
-        lock (_cerrojo)
-        {
-            if (_bufer != IntPtr.Zero) Marshal.FreeHGlobal(_bufer);
-            _bufer = IntPtr.Zero;
-        }
-    }
-
-    private IntPtr Bloquear(IntPtr opaco, IntPtr planos)
-    {
-        Marshal.WriteIntPtr(planos, _bufer);
-        return IntPtr.Zero;
-    }
-
-    private void Mostrar(IntPtr opaco, IntPtr imagen)
-    {
-        // Un cuadro a la vez: si la ventana no dio abasto con el anterior, éste se salta.
-        if (_pintando) return;
-        _pintando = true;
-        Dispatcher.BeginInvoke(() =>
-        {
-            try
+            if (_salida != salida || salida.Bufer == IntPtr.Zero || salida.Ancho == 0) return;
+            if (_bitmap == null || _bitmap.PixelWidth != salida.Ancho || _bitmap.PixelHeight != salida.Alto)
             {
-                lock (_cerrojo)
-                {
-                    if (_reproductor == null || _bufer == IntPtr.Zero || _ancho == 0) return;
-                    if (_bitmap == null || _bitmap.PixelWidth != _ancho || _bitmap.PixelHeight != _alto)
-                    {
-                        _bitmap = new WriteableBitmap(_ancho, _alto, 96, 96, PixelFormats.Bgr32, null);
-                        Source = _bitmap;
-                    }
-                    _bitmap.WritePixels(new Int32Rect(0, 0, _ancho, _alto), _bufer, _paso * _alto, _paso);
-                    HayImagen = true;
-                }
+                _bitmap = new WriteableBitmap(salida.Ancho, salida.Alto, 96, 96, PixelFormats.Bgr32, null);
+                Source = _bitmap;
             }
-            finally { _pintando = false; }
-        });
+            _bitmap.WritePixels(new Int32Rect(0, 0, salida.Ancho, salida.Alto), salida.Bufer, salida.Paso * salida.Alto, salida.Paso);
+            HayImagen = true;
+        }
+    }
+
+    /// <summary>Un reproductor con su propio búfer: el de antes puede estar parándose mientras arranca el nuevo.</summary>
+    private sealed class Salida
+    {
+        public readonly MediaPlayer Reproductor;
+        public IntPtr Bufer;
+        public int Ancho, Alto, Paso;
+        private readonly VideoEnBitmap _dueno;
+        private readonly MediaPlayer.LibVLCVideoFormatCb _formato;
+        private readonly MediaPlayer.LibVLCVideoCleanupCb _limpiar;
+        private readonly MediaPlayer.LibVLCVideoLockCb _bloquear;
+        private readonly MediaPlayer.LibVLCVideoDisplayCb _mostrar;
+        private bool _pintando;
+
+        public Salida(VideoEnBitmap dueno, MediaPlayer reproductor)
+        {
+            _dueno = dueno;
+            Reproductor = reproductor;
+            // Los delegados se guardan: LibVLC los llama mientras el reproductor viva.
+            _formato = Formato;
+            _limpiar = Limpiar;
+            _bloquear = Bloquear;
+            _mostrar = Mostrar;
+            reproductor.SetVideoFormatCallbacks(_formato, _limpiar);
+            reproductor.SetVideoCallbacks(_bloquear, null, _mostrar);
+        }
+
+        private uint Formato(ref IntPtr opaco, IntPtr chroma, ref uint ancho, ref uint alto, ref uint pasos, ref uint lineas)
+        {
+            Marshal.Copy("RV32"u8.ToArray(), 0, chroma, 4);
+            lock (this)
+            {
+                Ancho = (int)ancho;
+                Alto = (int)alto;
+                Paso = Ancho * 4;
+                pasos = (uint)Paso;
+                lineas = alto;
+                if (Bufer != IntPtr.Zero) Marshal.FreeHGlobal(Bufer);
+                Bufer = Marshal.AllocHGlobal(Paso * Alto);
+            }
+            return 1;
+        }
+
+        private void Limpiar(ref IntPtr opaco)
+        {
+            lock (this)
+            {
+                if (Bufer != IntPtr.Zero) Marshal.FreeHGlobal(Bufer);
+                Bufer = IntPtr.Zero;
+            }
+        }
+
+        private IntPtr Bloquear(IntPtr opaco, IntPtr planos)
+        {
+            Marshal.WriteIntPtr(planos, Bufer);
+            return IntPtr.Zero;
+        }
+
+        private void Mostrar(IntPtr opaco, IntPtr imagen)
+        {
+            // Un cuadro a la vez: si la ventana no dio abasto con el anterior, éste se salta.
+            if (_pintando) return;
+            _pintando = true;
+            _dueno.Dispatcher.BeginInvoke(() =>
+            {
+                try { _dueno.Pintar(this); }
+                finally { _pintando = false; }
+            });
+        }
     }
 }

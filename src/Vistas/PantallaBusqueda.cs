@@ -40,7 +40,7 @@ public sealed class PantallaBusqueda : UserControl
         cabecera.Children.Add(_caja);
         raiz.Children.Add(Piezas.EnFila(new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = _resultados, Margin = new Thickness(0, 18, 0, 0) }));
         Content = raiz;
-        Loaded += (_, _) => { Buscar(); _caja.Focus(); _caja.CaretIndex = _caja.Text.Length; };
+        Loaded += (_, _) => { if (_resultados.Children.Count == 0) Buscar(); _caja.Focus(); _caja.CaretIndex = _caja.Text.Length; };
         Unloaded += (_, _) => _espera.Stop();
     }
 

@@ -43,14 +43,13 @@ public sealed class PantallaCarga : UserControl, IPantallaQueVuelve
         _centro.Children.Add(_botones);
     }
 
-    /// <summary>De vuelta de editar el perfil: se lee otra vez y se intenta de nuevo.</summary>
+    /// <summary>De vuelta de editar el perfil: se lee otra vez (Loaded lo vuelve a intentar).</summary>
     public void AlVolver()
     {
         var editado = Almacen.Perfiles().FirstOrDefault(p => p.Id == _perfil.Id);
         if (editado == null) { Navegador.Reemplazar(new PantallaUsuarios(esElInicio: true)); return; }
         _perfil = editado;
         Pintar();
-        _ = Abrir();
     }
 
     private async Task Abrir()

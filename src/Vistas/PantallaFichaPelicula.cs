@@ -33,7 +33,7 @@ public sealed class PantallaFichaPelicula : UserControl, IPantallaQueVuelve
     private async Task Cargar()
     {
         var sesion = Sesion.Actual;
-        if (sesion == null) return;
+        if (sesion == null || _ficha != null) return;
         _ficha = await sesion.Api.FichaPeliculaAsync(_pelicula.StreamId);
         if (_ficha == null) return;   // se queda con lo que trae el catálogo
         _cabeza.Poner(_ficha.Nombre.Length > 0 ? _ficha.Nombre : _pelicula.Nombre, _ficha.Fondo, _ficha.Poster,

@@ -41,7 +41,7 @@ public sealed class PantallaRejilla : UserControl, IPantallaQueVuelve
         cuerpo.Children.Add(Piezas.EnFila(_vacio, 0, 1));
         raiz.Children.Add(cuerpo);
         Content = raiz;
-        Loaded += (_, _) => { PintarCategorias(); Mostrar(_categoria); };
+        Loaded += (_, _) => { if (_categorias.Children.Count > 0) return; PintarCategorias(); Mostrar(_categoria); };
     }
 
     public void AlVolver() { if (_categoria == MiLista) Mostrar(MiLista); }
