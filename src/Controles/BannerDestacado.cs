@@ -742,7 +742,7 @@ public sealed class BannerDestacado : Border
         }
     }
 
-    private static string Linea(string tipo, string estreno, string genero, string medio, string nota)
+    internal static string Linea(string tipo, string estreno, string genero, string medio, string nota)
     {
         var partes = new List<string> { tipo };
         var anio = estreno.Length >= 4 ? estreno[..4] : "";

@@ -21,7 +21,7 @@ public sealed class PantallaFichaPelicula : UserControl, IPantallaQueVuelve
     {
         _pelicula = pelicula;
         _cabeza = new Cabeza(pelicula.Poster);
-        _cabeza.Poner(pelicula.Nombre, "", "", Linea("Película", "", "", "", pelicula.Nota), "");
+        _cabeza.Poner(pelicula.Nombre, "", "", BannerDestacado.Linea("Película", "", "", "", pelicula.Nota), "");
         _cabeza.Columna.Children.Add(_botones);
         Content = _cabeza.Raiz;
         PintarBotones();
@@ -37,7 +37,7 @@ public sealed class PantallaFichaPelicula : UserControl, IPantallaQueVuelve
         _ficha = await sesion.Api.FichaPeliculaAsync(_pelicula.StreamId);
         if (_ficha == null) return;   // se queda con lo que trae el catálogo
         _cabeza.Poner(_ficha.Nombre.Length > 0 ? _ficha.Nombre : _pelicula.Nombre, _ficha.Fondo, _ficha.Poster,
-            Linea("Película", _ficha.Estreno, _ficha.Genero, _ficha.Duracion, _ficha.Nota), _ficha.Sinopsis,
+            BannerDestacado.Linea("Película", _ficha.Estreno, _ficha.Genero, _ficha.Duracion, _ficha.Nota), _ficha.Sinopsis,
             _ficha.Reparto, _ficha.Director);
         PintarBotones();
     }
@@ -73,17 +73,6 @@ public sealed class PantallaFichaPelicula : UserControl, IPantallaQueVuelve
         string local = Descargas.ArchivoDe(Clave);
         string url = local.Length > 0 ? local : sesion.Api.UrlPelicula(_pelicula.StreamId, Extension);
         Navegador.Ir(new PantallaReproductor(url, _pelicula.Nombre, Clave, desdeElPrincipio));
-    }
-
-    internal static string Linea(string tipo, string estreno, string genero, string medio, string nota)
-    {
-        var partes = new List<string> { tipo };
-        if (estreno.Length >= 4 && estreno[..4].All(char.IsDigit)) partes.Add(estreno[..4]);
-        if (genero.Length > 0) partes.Add(genero.Split(',')[0].Trim());
-        if (medio.Length > 0) partes.Add(medio);
-        if (double.TryParse(nota, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var n) && n > 0)
-            partes.Add("★ " + n.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture));
-        return string.Join("   ·   ", partes);
     }
 }
 

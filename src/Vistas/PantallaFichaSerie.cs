@@ -23,7 +23,7 @@ public sealed class PantallaFichaSerie : UserControl, IPantallaQueVuelve
     {
         _serie = serie;
         _cabeza = new Cabeza(serie.Poster);
-        _cabeza.Poner(serie.Nombre, "", "", PantallaFichaPelicula.Linea("Serie", serie.Estreno, serie.Genero, "", serie.Nota), serie.Sinopsis, serie.Reparto, serie.Director);
+        _cabeza.Poner(serie.Nombre, "", "", BannerDestacado.Linea("Serie", serie.Estreno, serie.Genero, "", serie.Nota), serie.Sinopsis, serie.Reparto, serie.Director);
         _cabeza.Columna.Children.Add(_botones);
         _cabeza.Columna.Children.Add(_temporadas);
         _cabeza.Columna.Children.Add(_episodios);
@@ -42,7 +42,7 @@ public sealed class PantallaFichaSerie : UserControl, IPantallaQueVuelve
         if (ficha == null) { _episodios.Children.Add(Piezas.Texto("No se pudieron traer los episodios.", 16, Piezas.Gris)); return; }
         var medios = ficha.Temporadas.Count switch { 0 => "", 1 => "1 temporada", var n => n + " temporadas" };
         _cabeza.Poner(ficha.Nombre.Length > 0 ? ficha.Nombre : _serie.Nombre, ficha.Fondo, ficha.Poster,
-            PantallaFichaPelicula.Linea("Serie", ficha.Estreno, ficha.Genero, medios, ficha.Nota),
+            BannerDestacado.Linea("Serie", ficha.Estreno, ficha.Genero, medios, ficha.Nota),
             ficha.Sinopsis.Length > 0 ? ficha.Sinopsis : _serie.Sinopsis, ficha.Reparto, ficha.Director);
         _lista = ListaEpisodios.Desde(_serie, ficha);
         var temporadas = _lista.Todos.Select(x => x.Temporada).Distinct().ToList();

@@ -41,6 +41,7 @@ public static class Programa
         app.MapGet("/imagen/{nombre}", (string nombre) => Results.Bytes(Imagen(nombre), "image/bmp"));
 
         app.MapGet("/detalles", (HttpRequest r) => Results.Json(Datos(r)["panel"]));
+        app.MapGet("/terminos", () => Results.Text("Términos y condiciones del servidor de pruebas de ALL TV.", "text/plain; charset=utf-8"));
         app.MapGet("/version", (HttpRequest r) => Results.Json(Datos(r)["version"]));
         app.MapGet("/activar", (HttpRequest r, string? codigo) =>
         {
