@@ -60,29 +60,25 @@ public sealed class PantallaBusqueda : UserControl
         string consulta = Plano(_caja.Text.Trim());
         if (sesion == null || consulta.Length == 0) return;
         bool Coincide(string nombre) => Plano(nombre).Contains(consulta);
-        HashSet<string> Visibles(List<Categoria> c) => Piezas.Visibles(c).Select(x => x.Id).ToHashSet();
 
         var secciones = new List<(TipoContenido Tipo, string Titulo, List<UIElement> Carteles)>();
         if (_todo || _tipo == TipoContenido.Live)
         {
             var canales = sesion.SoloTelevision();
-            var visibles = Visibles(sesion.Catalogo.CategoriasLive);
-            secciones.Add((TipoContenido.Live, "Canales", canales.Select((c, i) => (c, i))
-                .Where(x => Coincide(x.c.Nombre) && (!Adultos.Activo || visibles.Contains(x.c.CategoriaId))).Take(PorSeccion)
+            secciones.Add((TipoContenido.Live, "Canales", Piezas.SinAdultos(canales.Select((c, i) => (c, i)), sesion.Catalogo.CategoriasLive, x => x.c.CategoriaId)
+                .Where(x => Coincide(x.c.Nombre)).Take(PorSeccion)
                 .Select(x => (UIElement)Piezas.Cartel(x.c.Nombre, x.c.Logo, () => Navegador.Ir(new PantallaReproductor(canales, x.i)), 120)).ToList()));
         }
         if (_todo || _tipo == TipoContenido.Peliculas)
         {
-            var visibles = Visibles(sesion.Catalogo.CategoriasPeliculas);
-            secciones.Add((TipoContenido.Peliculas, "Películas", sesion.Catalogo.Peliculas
-                .Where(p => Coincide(p.Nombre) && (!Adultos.Activo || visibles.Contains(p.CategoriaId))).Take(PorSeccion)
+            secciones.Add((TipoContenido.Peliculas, "Películas", Piezas.SinAdultos(sesion.Catalogo.Peliculas, sesion.Catalogo.CategoriasPeliculas, p => p.CategoriaId)
+                .Where(p => Coincide(p.Nombre)).Take(PorSeccion)
                 .Select(p => (UIElement)Piezas.Cartel(p.Nombre, p.Poster, () => Navegador.Ir(new PantallaFichaPelicula(p)))).ToList()));
         }
         if (_todo || _tipo == TipoContenido.Series)
         {
-            var visibles = Visibles(sesion.Catalogo.CategoriasSeries);
-            secciones.Add((TipoContenido.Series, "Series", sesion.Catalogo.Series
-                .Where(s => Coincide(s.Nombre) && (!Adultos.Activo || visibles.Contains(s.CategoriaId))).Take(PorSeccion)
+            secciones.Add((TipoContenido.Series, "Series", Piezas.SinAdultos(sesion.Catalogo.Series, sesion.Catalogo.CategoriasSeries, s => s.CategoriaId)
+                .Where(s => Coincide(s.Nombre)).Take(PorSeccion)
                 .Select(s => (UIElement)Piezas.Cartel(s.Nombre, s.Poster, () => Navegador.Ir(new PantallaFichaSerie(s)))).ToList()));
         }
 

@@ -30,8 +30,7 @@ public sealed class PantallaCatchUp : UserControl
     {
         var sesion = Sesion.Actual;
         if (sesion == null) return;
-        var visibles = Piezas.Visibles(sesion.Catalogo.CategoriasLive).Select(c => c.Id).ToHashSet();
-        var conArchivo = sesion.SoloTelevision().Where(c => c.TieneArchivo && (!Adultos.Activo || visibles.Contains(c.CategoriaId))).ToList();
+        var conArchivo = Piezas.SinAdultos(sesion.SoloTelevision(), sesion.Catalogo.CategoriasLive, c => c.CategoriaId).Where(c => c.TieneArchivo).ToList();
         if (conArchivo.Count == 0) { _canales.Children.Add(Piezas.Texto("Ningún canal guarda lo emitido.", 16, Piezas.Gris)); return; }
         foreach (var canal in conArchivo)
         {

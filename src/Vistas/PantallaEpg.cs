@@ -65,8 +65,8 @@ public sealed class PantallaEpg : UserControl
         _categoria = categoria;
         foreach (TextBlock t in _categorias.Children)
             t.Background = (string)t.Tag == categoria ? new SolidColorBrush(Color.FromArgb(40, 255, 255, 255)) : Brushes.Transparent;
-        var visibles = Piezas.Visibles(sesion.Catalogo.CategoriasLive).Select(c => c.Id).ToHashSet();
-        _lista = sesion.SoloTelevision().Where(c => (categoria.Length == 0 || c.CategoriaId == categoria) && (!Adultos.Activo || visibles.Contains(c.CategoriaId))).ToList();
+        _lista = Piezas.SinAdultos(sesion.SoloTelevision(), sesion.Catalogo.CategoriasLive, c => c.CategoriaId)
+            .Where(c => categoria.Length == 0 || c.CategoriaId == categoria).ToList();
         _canales.Children.Clear();
         _scrollCanales.ScrollToTop();
         Mas();

@@ -24,9 +24,8 @@ public sealed class PantallaMosaico : UserControl
 
     public PantallaMosaico()
     {
-        _canales = Sesion.Actual?.SoloTelevision() ?? [];
-        var visibles = Sesion.Actual is { } s ? Piezas.Visibles(s.Catalogo.CategoriasLive).Select(c => c.Id).ToHashSet() : [];
-        if (Adultos.Activo) _canales = _canales.Where(c => visibles.Contains(c.CategoriaId)).ToList();
+        var sesion = Sesion.Actual;
+        _canales = sesion == null ? [] : Piezas.SinAdultos(sesion.SoloTelevision(), sesion.Catalogo.CategoriasLive, c => c.CategoriaId).ToList();
 
         var raiz = Piezas.Pantalla("Mosaico", "IcMosaic", out _);
         var cuerpo = Piezas.EnFila(new Grid { Margin = new Thickness(0, 14, 0, 0) });

@@ -82,14 +82,12 @@ public sealed class PantallaRejilla : UserControl, IPantallaQueVuelve
         bool Entra(string clave, string categoriaId) => categoria == MiLista ? sesion.EsFavorito(clave) : categoria.Length == 0 || categoriaId == categoria;
         if (_tipo == TipoContenido.Series)
         {
-            var visibles = Piezas.Visibles(sesion.Catalogo.CategoriasSeries).Select(c => c.Id).ToHashSet();
-            _titulos = sesion.Catalogo.Series.Where(s => Entra("series:" + s.SeriesId, s.CategoriaId) && (!Adultos.Activo || visibles.Contains(s.CategoriaId)))
+            _titulos = Piezas.SinAdultos(sesion.Catalogo.Series, sesion.Catalogo.CategoriasSeries, s => s.CategoriaId).Where(s => Entra("series:" + s.SeriesId, s.CategoriaId))
                 .Select(s => (s.Nombre, s.Poster, (Action)(() => Navegador.Ir(new PantallaFichaSerie(s))))).ToList();
         }
         else
         {
-            var visibles = Piezas.Visibles(sesion.Catalogo.CategoriasPeliculas).Select(c => c.Id).ToHashSet();
-            _titulos = sesion.Catalogo.Peliculas.Where(p => Entra("movie:" + p.StreamId, p.CategoriaId) && (!Adultos.Activo || visibles.Contains(p.CategoriaId)))
+            _titulos = Piezas.SinAdultos(sesion.Catalogo.Peliculas, sesion.Catalogo.CategoriasPeliculas, p => p.CategoriaId).Where(p => Entra("movie:" + p.StreamId, p.CategoriaId))
                 .Select(p => (p.Nombre, p.Poster, (Action)(() => Navegador.Ir(new PantallaFichaPelicula(p))))).ToList();
         }
         _carteles.Children.Clear();

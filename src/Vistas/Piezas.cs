@@ -106,4 +106,12 @@ internal static class Piezas
     /// <summary>Las categorías que se ven: sin las de adultos si están escondidas.</summary>
     public static IEnumerable<Categoria> Visibles(IEnumerable<Categoria> categorias) =>
         categorias.Where(c => !(Adultos.Activo && Adultos.EsCategoria(c.Nombre)));
+
+    /// <summary>Sin lo que cae en una categoría escondida.</summary>
+    public static IEnumerable<T> SinAdultos<T>(IEnumerable<T> lista, List<Categoria> categorias, Func<T, string> categoria)
+    {
+        if (!Adultos.Activo) return lista;
+        var visibles = Visibles(categorias).Select(c => c.Id).ToHashSet();
+        return lista.Where(x => visibles.Contains(categoria(x)));
+    }
 }
