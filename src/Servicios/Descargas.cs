@@ -104,14 +104,17 @@ public static class Descargas
     public static void Quitar(string id, bool borrarArchivo)
     {
         Descarga? d;
+        bool bajando;
         lock (Cerrojo)
         {
             d = _lista.FirstOrDefault(x => x.Id == id);
             if (d == null) return;
             _lista.Remove(d);
-            if (d == _enCurso) _corte?.Cancel();
+            bajando = d == _enCurso;
+            if (bajando) _corte?.Cancel();
         }
-        if (borrarArchivo || d.Estado != EstadoDescarga.Terminada)
+        // La que está bajando tiene el archivo abierto: lo borra ella al cortarse.
+        if (!bajando && (borrarArchivo || d.Estado != EstadoDescarga.Terminada))
         {
             try { File.Delete(d.Archivo); } catch (Exception ex) { Almacen.Apuntar("quitar descarga", ex); }
         }
@@ -203,6 +206,9 @@ public static class Descargas
         catch (OperationCanceledException) when (corte.IsCancellationRequested)
         {
             d.Estado = EstadoDescarga.Cancelada;
+            bool quitada;
+            lock (Cerrojo) quitada = !_lista.Contains(d);
+            if (quitada) { try { File.Delete(d.Archivo); } catch (Exception ex) { Almacen.Apuntar("quitar descarga", ex); } }
         }
         catch (Exception ex)
         {
