@@ -97,6 +97,12 @@ public class DescargasTests
         Assert.DoesNotContain(Descargas.Todas(), d => d.Id == guarda.Id || d.Id == borra.Id);
         Assert.True(File.Exists(guarda.Archivo));
         Assert.False(File.Exists(borra.Archivo));
+
+        // Quitada mientras baja: el archivo a medias se va cuando se corta.
+        var bajando = Descargas.Agregar("episode:c", "A medias", "", Entorno.Servidor + "series/demo/demo/3020101.mp4");
+        await Entorno.Esperar(() => bajando.Bytes > 0);
+        Descargas.Quitar(bajando.Id, true);
+        await Entorno.Esperar(() => bajando.Estado == EstadoDescarga.Cancelada && !File.Exists(bajando.Archivo));
     }
 
     [Fact]
