@@ -1,14 +1,13 @@
 using System.IO;
-using System.Net.Http;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
+using AllTv.App.Nucleo;
 
 namespace AllTv.App.Controles;
 
 /// <summary>Una imagen de una dirección http(s) o de un archivo, cargada fuera del hilo de la ventana.</summary>
 public sealed class ImagenRemota : Image
 {
-    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
     private string _url = "";
 
     /// <summary>0 decodifica a su tamaño.</summary>
@@ -35,7 +34,7 @@ public sealed class ImagenRemota : Image
             try
             {
                 byte[] datos = url.StartsWith("http", StringComparison.OrdinalIgnoreCase)
-                    ? await Http.GetByteArrayAsync(url)
+                    ? await VLiveTv.Http.GetByteArrayAsync(url)
                     : await File.ReadAllBytesAsync(url.StartsWith("file:") ? new Uri(url).LocalPath : url);
                 var bitmap = new BitmapImage();
                 bitmap.BeginInit();
