@@ -17,6 +17,7 @@ public static class RadioServicio
     private static Media? _media;
     private static List<EmisoraRadio> _lista = [];
     private static int _indice;
+    private static Task _orden = Task.CompletedTask;
 
     public static EmisoraRadio? Emisora { get; private set; }
     public static bool Sonando { get; private set; }
@@ -37,7 +38,8 @@ public static class RadioServicio
             // Los archivos nativos salen del VLC 3 (64 bits) instalado.
             var vlc = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "VideoLAN", "VLC");
             if (Directory.Exists(vlc)) Core.Initialize(vlc); else Core.Initialize();
-            return new LibVLC("--no-video-title-show", "--network-caching=1500");
+            // DirectSound: con la salida de siempre (mmdevice) todos los reproductores comparten volumen y silencio.
+            return new LibVLC("--no-video-title-show", "--network-caching=1500", "--aout=directsound");
         }
         catch (Exception ex)
         {
@@ -98,7 +100,7 @@ public static class RadioServicio
         };
         var anterior = _media;
         _media = media;
-        Task.Run(() => { r.Play(media); anterior?.Dispose(); });
+        Luego(() => { r.Play(media); anterior?.Dispose(); });
         Poner(estado: "Conectando…");
     }
 
@@ -106,9 +108,18 @@ public static class RadioServicio
     {
         var r = _reproductor;
         if (r == null || Emisora == null) return;
-        if (Sonando) Task.Run(() => r.SetPause(true));
-        else if (r.State == VLCState.Paused) Task.Run(() => r.SetPause(false));
+        if (Sonando) Luego(() => r.SetPause(true));
+        else if (r.State == VLCState.Paused) Luego(() => r.SetPause(false));
         else Reproducir(_lista, _indice);
+    }
+
+    /// <summary>Un vídeo calla la emisora elegida, aunque aún esté conectando: true si la calló.</summary>
+    public static bool Pausar()
+    {
+        var r = _reproductor;
+        if (r == null || Emisora == null || r.State is VLCState.Paused or VLCState.Ended or VLCState.Error) return false;
+        Luego(() => { r.Stop(); Poner(sonando: false, estado: "En pausa"); });
+        return true;
     }
 
     /// <summary>La anterior o la siguiente, dando la vuelta a la lista.</summary>
@@ -118,11 +129,14 @@ public static class RadioServicio
         Reproducir(_lista, ((_indice + paso) % _lista.Count + _lista.Count) % _lista.Count);
     }
 
+    /// <summary>Play, pausa y parada, de uno en uno y en el orden pedido, fuera del hilo de la ventana.</summary>
+    private static void Luego(Action accion) => _orden = _orden.ContinueWith(_ => accion(), TaskScheduler.Default);
+
     /// <summary>Para y olvida la emisora: la barra se esconde.</summary>
     public static void Detener()
     {
         var r = _reproductor;
-        if (r != null) Task.Run(() => r.Stop());
+        if (r != null) Luego(() => r.Stop());
         Emisora = null;
         Sonando = false;
         Estado = "";

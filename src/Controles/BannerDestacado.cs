@@ -637,9 +637,9 @@ public sealed class BannerDestacado : Border
             }
             else if (intentos > 40 || !_vivo)
             {
-                // Ya tardó; si no trae imagen, se queda la foto.
+                // Ya tardó y no trae imagen: la banda sigue como al acabarse el tráiler.
                 espera.Stop();
-                QuitarTrailer();
+                AlAcabarElTrailer();
             }
         };
         espera.Start();

@@ -44,8 +44,8 @@ public sealed class VideoEnBitmap : Image
 
     public void Pausar(bool pausar)
     {
-        var r = _salida?.Reproductor;
-        if (r != null) Task.Run(() => r.SetPause(pausar));
+        var salida = _salida;
+        salida?.Luego(() => salida.Reproductor.SetPause(pausar));
     }
 
     public void Ir(long milisegundos)
@@ -65,7 +65,7 @@ public sealed class VideoEnBitmap : Image
         r.EncounteredError += (_, _) => Dispatcher.BeginInvoke(() => { if (_salida == salida) Fallo?.Invoke(); });
         _salida = salida;
         var uri = System.IO.File.Exists(url) ? new Uri(System.IO.Path.GetFullPath(url)) : new Uri(url);
-        Task.Run(() =>
+        salida.Luego(() =>
         {
             using var media = new Media(motor, uri);
             r.Play(media);
@@ -82,8 +82,8 @@ public sealed class VideoEnBitmap : Image
         Source = null;
         _bitmap = null;
         if (salida == null) return;
-        // Stop espera al hilo de vídeo: fuera del hilo de la ventana. Cada salida suelta su búfer.
-        Task.Run(() =>
+        // Stop espera al hilo de vídeo: fuera del hilo de la ventana, y después de su Play. Cada salida suelta su búfer.
+        salida.Luego(() =>
         {
             salida.Reproductor.Stop();
             salida.Reproductor.Dispose();
@@ -117,6 +117,7 @@ public sealed class VideoEnBitmap : Image
         private readonly MediaPlayer.LibVLCVideoLockCb _bloquear;
         private readonly MediaPlayer.LibVLCVideoDisplayCb _mostrar;
         private bool _pintando;
+        private Task _orden = Task.CompletedTask;
 
         public Salida(VideoEnBitmap dueno, MediaPlayer reproductor)
         {
@@ -130,6 +131,9 @@ public sealed class VideoEnBitmap : Image
             reproductor.SetVideoFormatCallbacks(_formato, _limpiar);
             reproductor.SetVideoCallbacks(_bloquear, null, _mostrar);
         }
+
+        /// <summary>Lo que se le pide corre fuera del hilo de la ventana, de uno en uno y en orden.</summary>
+        public void Luego(Action accion) => _orden = _orden.ContinueWith(_ => accion(), TaskScheduler.Default);
 
         private uint Formato(ref IntPtr opaco, IntPtr chroma, ref uint ancho, ref uint alto, ref uint pasos, ref uint lineas)
         {

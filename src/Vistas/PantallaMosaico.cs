@@ -21,6 +21,7 @@ public sealed class PantallaMosaico : UserControl
     private readonly List<Canal> _canales;
     private readonly List<Cuadro> _cuadros = [];
     private int _elegido;
+    private bool _radioPausada;
 
     public PantallaMosaico()
     {
@@ -69,14 +70,19 @@ public sealed class PantallaMosaico : UserControl
         raiz.Children.Add(cuerpo);
         Content = raiz;
 
-        // Al volver del reproductor, los cuatro siguen donde estaban.
+        // Al volver del reproductor, los cuatro siguen donde estaban. La radio calla mientras tanto.
         Loaded += (_, _) =>
         {
+            _radioPausada = RadioServicio.Pausar();
             for (int i = 0; i < _cuadros.Count; i++)
                 Poner(_cuadros[i], _cuadros[i].Canal >= 0 ? _cuadros[i].Canal : i < _canales.Count ? i : -1);
             Elegir(_elegido);
         };
-        Unloaded += (_, _) => { foreach (var c in _cuadros) c.Video.Parar(); };
+        Unloaded += (_, _) =>
+        {
+            foreach (var c in _cuadros) c.Video.Parar();
+            if (_radioPausada && !RadioServicio.Sonando) RadioServicio.Alternar();
+        };
     }
 
     private void Poner(Cuadro cuadro, int canal)

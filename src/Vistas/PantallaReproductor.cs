@@ -29,8 +29,9 @@ public sealed class PantallaReproductor : UserControl, IPantallaConAtras
     private readonly TextBlock _guia = Piezas.Texto("", 15, Piezas.Tenue);
     private readonly TextBlock _mensaje = Piezas.Texto("", 20);
     private readonly TextBlock _tiempo = Piezas.Texto("", 14, Piezas.Tenue);
-    private readonly Slider _barra = new() { Minimum = 0, Maximum = 1, Margin = new Thickness(0, 0, 16, 0), VerticalAlignment = VerticalAlignment.Center };
+    private readonly Slider _barra = new() { Minimum = 0, Maximum = 1, IsMoveToPointEnabled = true, Margin = new Thickness(0, 0, 16, 0), VerticalAlignment = VerticalAlignment.Center };
     private readonly Button _pausa;
+    private readonly Grid _abajo = new() { VerticalAlignment = VerticalAlignment.Bottom };
     private readonly Border _lista = new() { Width = 360, HorizontalAlignment = HorizontalAlignment.Right, Background = new SolidColorBrush(Color.FromArgb(0xE6, 0x10, 0x12, 0x18)), Visibility = Visibility.Collapsed };
     private readonly DispatcherTimer _reposo = new() { Interval = TimeSpan.FromSeconds(3) };
     private readonly DispatcherTimer _reloj = new() { Interval = TimeSpan.FromMilliseconds(500) };
@@ -92,7 +93,7 @@ public sealed class PantallaReproductor : UserControl, IPantallaConAtras
         var botones = new StackPanel { Orientation = Orientation.Horizontal };
         botones.Children.Add(_pausa);
         botones.Children.Add(Redondo("IcPictureInPicture", "Ventanita", () => Navegador.Ventana?.ModoPip(!Navegador.Ventana.EnPip)));
-        var abajo = new Grid { VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(18) };
+        var abajo = _abajo;
         abajo.ColumnDefinitions.Add(new ColumnDefinition());
         abajo.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         abajo.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -109,7 +110,8 @@ public sealed class PantallaReproductor : UserControl, IPantallaConAtras
 
         _barra.AddHandler(Thumb.DragStartedEvent, new DragStartedEventHandler((_, _) => _moviendo = true));
         _barra.AddHandler(Thumb.DragCompletedEvent, new DragCompletedEventHandler((_, _) => { _moviendo = false; _video.Ir((long)_barra.Value); }));
-        _barra.PreviewMouseLeftButtonUp += (_, _) => { if (!_moviendo) _video.Ir((long)_barra.Value); };
+        // Un clic en la pista: el Slider ya llevó el valor a ese punto y marcó el evento como hecho.
+        _barra.AddHandler(PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler((_, e) => { if (e.Handled) _video.Ir((long)_barra.Value); }), true);
         _video.Fallo += () => _mensaje.Text = "No se pudo reproducir. El canal o el contenido no responde.";
         _video.Termino += () =>
         {
@@ -130,7 +132,7 @@ public sealed class PantallaReproductor : UserControl, IPantallaConAtras
     {
         if (Navegador.Ventana != null) Navegador.Ventana.CambioPip += AlCambiarPip;
         // La radio calla mientras se ve un vídeo, y vuelve al salir.
-        if (RadioServicio.Sonando) { RadioServicio.Alternar(); _radioPausada = true; }
+        _radioPausada = RadioServicio.Pausar();
         Abrir();
         _reloj.Start();
         Mostrar(true);
@@ -239,6 +241,8 @@ public sealed class PantallaReproductor : UserControl, IPantallaConAtras
     {
         bool enPip = Navegador.Ventana?.EnPip == true;
         _controles.Visibility = ver && !enPip ? Visibility.Visible : Visibility.Collapsed;
+        // La fila de abajo, encima de la barra de radio y lejos del botón de pantalla completa de la ventana.
+        _abajo.Margin = new Thickness(18, 18, 80, Navegador.Ventana?.BarraRadio.Visibility == Visibility.Visible ? 94 : 18);
         Cursor = ver || enPip ? null : Cursors.None;
         _reposo.Stop();
         if (ver) _reposo.Start();
