@@ -8,6 +8,8 @@ namespace AllTv.App.Controles;
 /// <summary>Una imagen de una dirección http(s) o de un archivo, cargada fuera del hilo de la ventana.</summary>
 public sealed class ImagenRemota : Image
 {
+    /// <summary>Lo ya pedido, por dirección y ancho, para el resto de la ejecución: lo que se rehace no vuelve a bajar ni parpadea.</summary>
+    private static readonly Dictionary<(string, int), Task<BitmapImage?>> Cargadas = [];
     private string _url = "";
 
     /// <summary>0 decodifica a su tamaño.</summary>
@@ -22,14 +24,15 @@ public sealed class ImagenRemota : Image
             if (value == _url) return;
             _url = value;
             Source = null;
-            if (value.Length > 0) _ = Cargar(value);
+            // Después del inicializador, que puede poner AnchoDecodificado tras Url; antes de pintar.
+            if (value.Length > 0) Dispatcher.InvokeAsync(() => Cargar(value));
         }
     }
 
     private async Task Cargar(string url)
     {
         int ancho = AnchoDecodificado;
-        BitmapImage? imagen = await Task.Run(async () =>
+        if (!Cargadas.TryGetValue((url, ancho), out var carga)) Cargadas[(url, ancho)] = carga = Task.Run(async () =>
         {
             try
             {
@@ -47,6 +50,8 @@ public sealed class ImagenRemota : Image
             }
             catch { return null; }
         });
+        BitmapImage? imagen = await carga;
+        if (imagen == null) Cargadas.Remove((url, ancho));
         // Si mientras tanto pidieron otra, esta ya no vale.
         if (imagen != null && url == _url) Source = imagen;
     }

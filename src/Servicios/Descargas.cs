@@ -56,7 +56,9 @@ public static class Descargas
         Descarga d;
         lock (Cerrojo)
         {
-            var ya = _lista.FirstOrDefault(x => x.Clave == clave && x.Estado is not (EstadoDescarga.Fallida or EstadoDescarga.Cancelada));
+            // Una terminada cuyo archivo ya no está se baja de nuevo.
+            var ya = _lista.FirstOrDefault(x => x.Clave == clave && x.Estado is not (EstadoDescarga.Fallida or EstadoDescarga.Cancelada)
+                && (x.Estado != EstadoDescarga.Terminada || File.Exists(x.Archivo)));
             if (ya != null) return ya;
             _lista.RemoveAll(x => x.Clave == clave);
             var extension = Path.GetExtension(new Uri(url).AbsolutePath);

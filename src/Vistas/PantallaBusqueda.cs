@@ -64,8 +64,8 @@ public sealed class PantallaBusqueda : UserControl
         var secciones = new List<(TipoContenido Tipo, string Titulo, List<UIElement> Carteles)>();
         if (_todo || _tipo == TipoContenido.Live)
         {
-            var canales = sesion.SoloTelevision();
-            secciones.Add((TipoContenido.Live, "Canales", Piezas.SinAdultos(canales.Select((c, i) => (c, i)), sesion.Catalogo.CategoriasLive, x => x.c.CategoriaId)
+            var canales = Piezas.SinAdultos(sesion.SoloTelevision(), sesion.Catalogo.CategoriasLive, c => c.CategoriaId).ToList();
+            secciones.Add((TipoContenido.Live, "Canales", canales.Select((c, i) => (c, i))
                 .Where(x => Coincide(x.c.Nombre)).Take(PorSeccion)
                 .Select(x => (UIElement)Piezas.Cartel(x.c.Nombre, x.c.Logo, () => Navegador.Ir(new PantallaReproductor(canales, x.i)), 120)).ToList()));
         }

@@ -95,7 +95,7 @@ public sealed class PantallaEpg : UserControl
         textos.Children.Add(ahora);
         textos.Children.Add(avance);
         rejilla.Children.Add(Piezas.EnFila(textos, 0, 1));
-        var fila = new Border { Padding = new Thickness(8), CornerRadius = new CornerRadius(5), Margin = new Thickness(0, 0, 0, 6), Background = Piezas.Tarjeta, Cursor = Cursors.Hand, Child = rejilla, Tag = canal, ToolTip = "Clic: programación  ·  Doble clic: ver" };
+        var fila = new Border { Padding = new Thickness(8), CornerRadius = new CornerRadius(5), Margin = new Thickness(0, 0, 0, 6), Background = Piezas.Tarjeta, BorderThickness = new Thickness(2), Cursor = Cursors.Hand, Child = rejilla, Tag = canal, ToolTip = "Clic: programación  ·  Doble clic: ver" };
         fila.MouseLeftButtonUp += (_, _) => _ = Programacion(canal);
         fila.MouseLeftButtonDown += (_, e) => { if (e.ClickCount == 2) Ver(canal); };
         _ = PonerAhora(sesion, canal, ahora, avance);

@@ -39,7 +39,7 @@ public sealed class PantallaFichaSerie : UserControl, IPantallaQueVuelve
         var sesion = Sesion.Actual;
         if (sesion == null || _lista != null) return;
         var ficha = await sesion.Api.FichaSerieAsync(_serie.SeriesId);
-        if (ficha == null) { _episodios.Children.Add(Piezas.Texto("No se pudieron traer los episodios.", 16, Piezas.Gris)); return; }
+        if (ficha == null) { _episodios.Children.Clear(); _episodios.Children.Add(Piezas.Texto("No se pudieron traer los episodios.", 16, Piezas.Gris)); return; }
         var medios = ficha.Temporadas.Count switch { 0 => "", 1 => "1 temporada", var n => n + " temporadas" };
         _cabeza.Poner(ficha.Nombre.Length > 0 ? ficha.Nombre : _serie.Nombre, ficha.Fondo, ficha.Poster,
             BannerDestacado.Linea("Serie", ficha.Estreno, ficha.Genero, medios, ficha.Nota),

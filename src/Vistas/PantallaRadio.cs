@@ -60,7 +60,8 @@ public sealed class PantallaRadio : UserControl
         var sesion = Sesion.Actual;
         if (sesion == null) return;
         var favoritas = sesion.EmisorasFavoritas().Select(e => e.Id).ToHashSet();
-        _lista = sesion.Emisoras().OrderBy(e => favoritas.Contains(e.Id) ? 0 : 1).ToList();
+        var visibles = Piezas.SinAdultos(sesion.Catalogo.Canales, sesion.Catalogo.CategoriasLive, c => c.CategoriaId).Select(c => c.StreamId).ToHashSet();
+        _lista = sesion.Emisoras().Where(e => visibles.Contains(e.Id)).OrderBy(e => favoritas.Contains(e.Id) ? 0 : 1).ToList();
         _emisoras.Children.Clear();
         if (_lista.Count == 0) _emisoras.Children.Add(Piezas.Texto("Tu proveedor no tiene radios.", 18, Piezas.Gris));
         for (int i = 0; i < _lista.Count; i++)

@@ -111,7 +111,7 @@ internal static class Piezas
     public static IEnumerable<T> SinAdultos<T>(IEnumerable<T> lista, List<Categoria> categorias, Func<T, string> categoria)
     {
         if (!Adultos.Activo) return lista;
-        var visibles = Visibles(categorias).Select(c => c.Id).ToHashSet();
-        return lista.Where(x => visibles.Contains(categoria(x)));
+        var escondidas = categorias.Except(Visibles(categorias)).Select(c => c.Id).ToHashSet();
+        return lista.Where(x => !escondidas.Contains(categoria(x)));
     }
 }

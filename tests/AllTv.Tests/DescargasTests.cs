@@ -33,6 +33,11 @@ public class DescargasTests
 
         File.Delete(Una(segunda.Id).Archivo);
         Assert.Equal("", Descargas.ArchivoDe("movie:202"));
+        // Sin su archivo, se baja otra vez.
+        var otra = Descargas.Agregar("movie:202", "Río abajo", "", Url("202"));
+        Assert.NotEqual(segunda.Id, otra.Id);
+        await Fin(otra.Id);
+        Assert.Equal(Completo(), File.ReadAllBytes(Descargas.ArchivoDe("movie:202")));
         Assert.Equal("", Descargas.ArchivoDe("movie:999"));
     }
 
