@@ -9,6 +9,8 @@ namespace AllTv.App.Nucleo;
 public static class Nube
 {
     private const string Archivo = "nube.json";
+    /// <summary>Una subida a la vez por perfil: el panel recibe los cambios en el orden en que se anotaron.</summary>
+    private static readonly Dictionary<string, SemaphoreSlim> Turnos = new();
 
     public static string Normalizar(string codigo) =>
         new string((codigo ?? "").Where(char.IsLetterOrDigit).ToArray()).ToUpperInvariant();
@@ -60,6 +62,15 @@ public static class Nube
 
     /// <summary>Sube lo pendiente; lo que no llega se queda para la próxima.</summary>
     internal static async Task<bool> SubirAsync(PerfilGuardado perfil)
+    {
+        SemaphoreSlim turno;
+        lock (Turnos) turno = Turnos.TryGetValue(perfil.Id, out var t) ? t : Turnos[perfil.Id] = new SemaphoreSlim(1, 1);
+        await turno.WaitAsync();
+        try { return await SubirLoteAsync(perfil); }
+        finally { turno.Release(); }
+    }
+
+    private static async Task<bool> SubirLoteAsync(PerfilGuardado perfil)
     {
         var estado = Estado(perfil);
         List<KeyValuePair<string, CambioNube>> lote;

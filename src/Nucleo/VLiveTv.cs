@@ -218,6 +218,8 @@ public sealed class ProgramaEpg
     public DateTime Inicio { get; set; }
     public DateTime Fin { get; set; }
     public bool TieneArchivo { get; set; }
+    /// <summary>El comienzo en la hora del servidor (el texto start de la guía): el que pide el timeshift.</summary>
+    public DateTime InicioServidor { get; set; }
 
     /// <summary>
     /// Fraction of the programme already aired, from 0 to 1.
@@ -298,7 +300,7 @@ public sealed class VLiveTv
         catch { return null; }
     }
 
-    /// <summary>null sin conexión; la cuenta rechazada o caducada vuelve con su estado.</summary>
+    /// <summary>null sin conexión o si la dirección no es un portal; la cuenta rechazada o caducada vuelve con su estado.</summary>
     public async Task<InfoCuenta?> CuentaAsync()
     {
         HttpResponseMessage respuesta;
@@ -309,12 +311,14 @@ public sealed class VLiveTv
             texto = await respuesta.Content.ReadAsStringAsync();
         }
         catch { return null; }
-        // 401/403 o un cuerpo que no es la cuenta: el servidor responde, pero no deja entrar.
-        if ((int)respuesta.StatusCode >= 500) return null;
+        // 401/403 (o auth 0, abajo): el servidor responde, pero no deja entrar. Un 404, otro error o
+        // un cuerpo que no es la cuenta: esa dirección no es un portal, como si no respondiera.
+        if ((int)respuesta.StatusCode is 401 or 403) return new InfoCuenta();
+        if (!respuesta.IsSuccessStatusCode) return null;
         var cuenta = new InfoCuenta();
         JsonElement u;
         try { u = JsonDocument.Parse(texto).RootElement.GetProperty("user_info"); }
-        catch { return cuenta; }
+        catch { return null; }
         cuenta.Usuario = Texto(u, "username");
         cuenta.Estado = Texto(u, "status");
         cuenta.Mensaje = Texto(u, "message");
@@ -493,6 +497,7 @@ public sealed class VLiveTv
             Descripcion = Base64(Texto(p, "description")),
             Inicio = Momento(p, "start_timestamp", "start"),
             Fin = Momento(p, "stop_timestamp", "end"),
+            InicioServidor = DateTime.TryParse(Texto(p, "start"), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var inicio) ? inicio : default,
             TieneArchivo = Numero(p, "has_archive") == 1,
         }).OrderBy(p => p.Inicio).ToList();
     }
@@ -510,7 +515,8 @@ public sealed class VLiveTv
     public string UrlArchivo(Canal canal, ProgramaEpg programa)
     {
         var minutos = Math.Max(1, (int)Math.Ceiling((programa.Fin - programa.Inicio).TotalMinutes));
-        return $"{_perfil.UrlBase}timeshift/{_perfil.Usuario}/{_perfil.Clave}/{minutos}/{programa.Inicio:yyyy-MM-dd:HH-mm}/{canal.StreamId}.ts";
+        var inicio = programa.InicioServidor.ToString("yyyy-MM-dd:HH-mm", System.Globalization.CultureInfo.InvariantCulture);
+        return $"{_perfil.UrlBase}timeshift/{_perfil.Usuario}/{_perfil.Clave}/{minutos}/{inicio}/{canal.StreamId}.ts";
     }
 
     private async Task<List<JsonElement>?> Lista(string accion)

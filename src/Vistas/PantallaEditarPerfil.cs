@@ -13,6 +13,7 @@ public sealed class PantallaEditarPerfil : UserControl
     private readonly PerfilGuardado? _perfil;
     private readonly Campo _nombre;
     private readonly Campo? _portal, _usuario, _clave;
+    private readonly Button _guardar;
     private readonly WrapPanel _avatares = new() { Margin = new Thickness(0, 6, 0, 18) };
     private int _avatar;
 
@@ -40,9 +41,9 @@ public sealed class PantallaEditarPerfil : UserControl
             }
         }
         else columna.Children.Add(Piezas.Texto("Este perfil entra con el código " + perfil.Datos.Codigo + ".", 14, Piezas.Gris));
-        var guardar = Piezas.Boton("GUARDAR", Guardar, principal: true);
-        guardar.Margin = new Thickness(0, 8, 0, 0);
-        columna.Children.Add(guardar);
+        _guardar = Piezas.Boton("GUARDAR", Guardar, principal: true);
+        _guardar.Margin = new Thickness(0, 8, 0, 0);
+        columna.Children.Add(_guardar);
         Content = raiz;
     }
 
@@ -85,6 +86,12 @@ public sealed class PantallaEditarPerfil : UserControl
         if (_portal != null)
         {
             var datos = Perfil.DesdeUrl(_portal.Texto, _usuario!.Texto.Trim(), _clave!.Texto);
+            // Otro portal u otro usuario: las listas guardadas eran del de antes; la próxima entrada las baja.
+            if (datos.UrlBase != perfil.Datos.UrlBase || datos.Usuario != perfil.Datos.Usuario)
+            {
+                Almacen.GuardarCatalogo(perfil.Id, new Catalogo());
+                Almacen.PrecargarCatalogo(perfil.Id);
+            }
             datos.FormaCanal = perfil.Datos.FormaCanal;
             datos.FormatosPermitidos = perfil.Datos.FormatosPermitidos;
             perfil.Datos = datos;
@@ -96,9 +103,12 @@ public sealed class PantallaEditarPerfil : UserControl
         // Enlazado a la nube: allí también, o la próxima sincronización pondría lo de antes.
         if (perfil.NubeMiembro.Length > 0 && perfil.Datos.Codigo.Length > 0)
         {
+            _guardar.IsEnabled = false;
             var r = await Nube.GuardarMiembroAsync(perfil.Datos.Codigo, new MiembroNube { Id = perfil.NubeMiembro, Nombre = nombre, Avatar = _avatar });
+            _guardar.IsEnabled = true;
             if (!r.Ok) Navegador.Aviso("Guardado en este equipo; la nube no respondió");
         }
-        Navegador.Atras();
+        // Si mientras esperaba ya se fue atrás (Escape), no se vuelve otra vez.
+        if (Navegador.Actual == this) Navegador.Atras();
     }
 }

@@ -21,7 +21,7 @@ public sealed class PantallaEntrada : UserControl
 
     public PantallaEntrada()
     {
-        var raiz = Piezas.Pantalla("Entrar", "IcOutlinePerson", out _);
+        var raiz = Piezas.Pantalla("Entrar", "IcOutlinePerson", out var cabecera);
         var columna = Piezas.Columna(raiz, 460);
         columna.Children.Add(_portales);
         _portal = Piezas.Campo(columna, "Portal", "IcLoginDns", "http://servidor:puerto");
@@ -35,9 +35,19 @@ public sealed class PantallaEntrada : UserControl
         var codigo = Piezas.Boton("Entrar con código de activación", () => Navegador.Ir(new PantallaPerfilCodigo()));
         codigo.Margin = new Thickness(0, 24, 0, 0);
         columna.Children.Add(codigo);
+        // Con perfiles guardados, atrás y este botón vuelven a ellos.
+        if (Almacen.Perfiles().Count > 0)
+        {
+            ((Button)cabecera.Children[0]).Click += (_, _) => VerPerfiles();
+            var perfiles = Piezas.Boton("Mis perfiles", VerPerfiles);
+            perfiles.Margin = new Thickness(0, 12, 0, 0);
+            columna.Children.Add(perfiles);
+        }
         Content = raiz;
         Loaded += async (_, _) => await PonerPortales();
     }
+
+    private static void VerPerfiles() => Navegador.Reemplazar(new PantallaUsuarios(esElInicio: true));
 
     /// <summary>Si el panel tiene su lista de portales activa, se ofrecen para no escribirlos.</summary>
     private async Task PonerPortales()
@@ -74,9 +84,16 @@ public sealed class PantallaEntrada : UserControl
                 case EstadoSesion.SinConexion: _estado.Text = "No se pudo conectar con el portal. Revisa la dirección y tu conexión."; return;
             }
             datos.Nombre = usuario;
-            var perfil = new PerfilGuardado { Id = Guid.NewGuid().ToString("N"), Nombre = usuario, Datos = datos, UltimoUso = DateTime.Now };
             var todos = Almacen.Perfiles();
-            todos.Add(perfil);
+            // Un portal y usuario ya guardados entran con su perfil, con la contraseña de ahora.
+            var perfil = todos.FirstOrDefault(p => p.Datos.UrlBase == datos.UrlBase && p.Datos.Usuario == usuario);
+            if (perfil == null)
+            {
+                perfil = new PerfilGuardado { Id = Guid.NewGuid().ToString("N"), Nombre = usuario, Datos = datos };
+                todos.Add(perfil);
+            }
+            perfil.Datos.Clave = clave;
+            perfil.UltimoUso = DateTime.Now;
             Almacen.GuardarPerfiles(todos);
             Almacen.Ajustes.PerfilActivo = perfil.Id;
             Almacen.GuardarAjustes();

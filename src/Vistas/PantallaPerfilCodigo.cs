@@ -30,7 +30,8 @@ public sealed class PantallaPerfilCodigo : UserControl
         try
         {
             var datos = await PanelApi.ActivarAsync(_codigo.Texto);
-            if (datos == null) { Navegador.Aviso("Ese código no es válido"); return; }
+            // Sin panel, o sin respuesta de él, no hay a quién preguntar por el código.
+            if (datos == null) { Navegador.Aviso(await PanelApi.DetallesAsync() == null ? "La activación por código no está disponible" : "Ese código no es válido"); return; }
             string codigo = datos.Codigo;
             var miembros = await Nube.MiembrosAsync(codigo);
             var vivos = miembros.Valor?.Where(m => !m.Borrado).ToList() ?? [];
@@ -43,7 +44,8 @@ public sealed class PantallaPerfilCodigo : UserControl
             var todos = Almacen.Perfiles();
             var yaEstan = todos.Where(p => Nube.Normalizar(p.Datos.Codigo) == codigo).Select(p => p.NubeMiembro).ToHashSet();
             int agregados = 0;
-            foreach (var m in vivos.Where(m => m.Id.Length == 0 || !yaEstan.Contains(m.Id)))
+            // Un perfil sin enlazar de este código ya cuenta: reintentar sin nube no añade otro.
+            foreach (var m in vivos.Where(m => !yaEstan.Contains(m.Id)))
             {
                 var copia = Perfil.DesdeUrl(datos.UrlBase, datos.Usuario, datos.Clave);
                 copia.TipoLogin = datos.TipoLogin;

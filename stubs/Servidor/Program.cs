@@ -1,6 +1,7 @@
 // Stand-in for the two servers that ALL TV talks to and this machine cannot have: the IPTV
 // provider's Xtream Codes server (player_api.php and its media) and the app's own panel (details,
 // activation codes, version and the cloud). Data comes from datos.json; the cloud lives in memory.
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -35,8 +36,15 @@ public static class Programa
         foreach (var tipo in new[] { "live", "movie", "series" })
             app.MapGet($"/{tipo}/{{usuario}}/{{clave}}/{{archivo}}", (HttpContext c, string usuario, string clave, string archivo) =>
                 Medio(c, Datos(c.Request), usuario, clave, tipo, Path.GetFileNameWithoutExtension(archivo)));
-        app.MapGet("/timeshift/{usuario}/{clave}/{minutos}/{inicio}/{archivo}", (HttpContext c, string usuario, string clave, string archivo) =>
-            Medio(c, Datos(c.Request), usuario, clave, "live", Path.GetFileNameWithoutExtension(archivo)));
+        // El comienzo se lee en el reloj de este servidor (UTC, el de los textos start de su guía) y tiene que ser el de un programa.
+        app.MapGet("/timeshift/{usuario}/{clave}/{minutos}/{inicio}/{archivo}", (HttpContext c, string usuario, string clave, string inicio, string archivo) =>
+        {
+            var datos = Datos(c.Request);
+            var canal = Buscar(datos["canales"]!, Path.GetFileNameWithoutExtension(archivo));
+            bool hay = canal != null && DateTimeOffset.TryParseExact(inicio, "yyyy-MM-dd:HH-mm", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var desde)
+                && Guia(canal, DateTimeOffset.UtcNow.ToUnixTimeSeconds()).Any(p => p.Inicio == desde.ToUnixTimeSeconds());
+            return hay ? Medio(c, datos, usuario, clave, "live", Path.GetFileNameWithoutExtension(archivo)) : Results.NotFound();
+        });
         app.MapGet("/trailer/{archivo}", (HttpContext c) => Enviar(c));
         app.MapGet("/imagen/{nombre}", (string nombre) => Results.Bytes(Imagen(nombre), "image/bmp"));
 

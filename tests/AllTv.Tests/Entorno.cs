@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using AllTv.App.Nucleo;
 using AllTv.Servidor;
+using Microsoft.AspNetCore.Builder;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -53,6 +54,15 @@ internal static class Entorno
         var estado = await Sesion.AbrirAsync(Perfil());
         Assert.Equal(EstadoSesion.Abierta, estado);
         return Sesion.Actual!;
+    }
+
+    /// <summary>Otro servidor en 127.0.0.1, con sólo las rutas que da la prueba.</summary>
+    public static async Task<WebApplication> Otro(Action<WebApplication> rutas)
+    {
+        var web = WebApplication.Create(["--urls", "http://127.0.0.1:0"]);
+        rutas(web);
+        await web.StartAsync();
+        return web;
     }
 
     public static async Task Esperar(Func<bool> condicion, int segundos = 15)

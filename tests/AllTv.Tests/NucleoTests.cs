@@ -1,4 +1,8 @@
+using System.Globalization;
 using AllTv.App.Nucleo;
+using AllTv.Servidor;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 
 namespace AllTv.Tests;
 
@@ -59,6 +63,17 @@ public class NucleoTests
         Assert.Equal(EstadoSesion.Caducada, await Sesion.AbrirAsync(Entorno.Perfil("vencido", "vencido")));
         Assert.Equal(EstadoSesion.Rechazada, await Sesion.AbrirAsync(Entorno.Perfil("demo", "mala")));
         Assert.Equal(EstadoSesion.SinConexion, await Sesion.AbrirAsync(Entorno.Perfil(portal: "http://127.0.0.1:1")));
+
+        // Una dirección que no es un portal (404 o una página) no es un rechazo; un 401 sí.
+        await using var web = await Entorno.Otro(w => w.MapGet("/player_api.php", (string username) => username switch
+        {
+            "pagina" => Results.Text("<html></html>", "text/html"),
+            "cerrado" => Results.StatusCode(401),
+            _ => Results.NotFound(),
+        }));
+        Assert.Equal(EstadoSesion.SinConexion, await Sesion.AbrirAsync(Entorno.Perfil(portal: Programa.Direccion(web))));
+        Assert.Equal(EstadoSesion.SinConexion, await Sesion.AbrirAsync(Entorno.Perfil("pagina", portal: Programa.Direccion(web))));
+        Assert.Equal(EstadoSesion.Rechazada, await Sesion.AbrirAsync(Entorno.Perfil("cerrado", portal: Programa.Direccion(web))));
         Assert.Null(Sesion.Actual);
     }
 
@@ -155,8 +170,27 @@ public class NucleoTests
         var tabla = await sesion.Api.ArchivoAsync(canal);
         Assert.All(tabla.Where(p => p.TieneArchivo), p => Assert.True(p.Fin <= DateTime.Now));
         Assert.Contains(tabla, p => p.TieneArchivo);
-        var programa = tabla.First(p => p.TieneArchivo);
-        Assert.Equal($"{sesion.Perfil.Datos.UrlBase}timeshift/demo/demo/60/{programa.Inicio:yyyy-MM-dd:HH-mm}/101.ts", sesion.Api.UrlArchivo(canal, programa));
+
+        // Un equipo en otra zona horaria y con otro separador de hora pide el programa que eligió, en la hora del servidor.
+        var zona = Environment.GetEnvironmentVariable("TZ");
+        var cultura = CultureInfo.CurrentCulture;
+        Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata");
+        TimeZoneInfo.ClearCachedData();
+        CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
+        try
+        {
+            var programa = (await sesion.Api.ArchivoAsync(canal)).Last(p => p.TieneArchivo);
+            using var http = new HttpClient();
+            using var respuesta = await http.GetAsync(sesion.Api.UrlArchivo(canal, programa), HttpCompletionOption.ResponseHeadersRead);
+            Assert.True(respuesta.IsSuccessStatusCode);
+            Assert.Equal(programa.Inicio.ToUniversalTime(), programa.InicioServidor);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zona);
+            TimeZoneInfo.ClearCachedData();
+            CultureInfo.CurrentCulture = cultura;
+        }
     }
 
     [Fact]

@@ -1,4 +1,6 @@
 using AllTv.App.Nucleo;
+using AllTv.Servidor;
+using Microsoft.AspNetCore.Builder;
 
 namespace AllTv.Tests;
 
@@ -107,6 +109,30 @@ public class PanelTests
         await Nube.BajarAsync(alli);
         await Sesion.AbrirAsync(alli);
         Assert.Equal((20L, 100L), Sesion.Actual!.Progreso("movie:201"));
+    }
+
+    [Fact]
+    public async Task LasSubidasDeUnPerfilVanDeUnaEnUnaYEnOrden()
+    {
+        // Un panel que tarda con el primer cambio: si el segundo saliera sin esperarlo, llegaría antes.
+        var llegados = new List<bool>();
+        await using var panel = await Entorno.Otro(w => w.MapPost("/nube/{codigo}/{miembro}/cambios", async (List<CambioNube> cambios) =>
+        {
+            if (!cambios.Single().Borrar) await Task.Delay(400);
+            lock (llegados) llegados.Add(cambios.Single().Borrar);
+            return cambios.Count;
+        }));
+        var perfil = new PerfilGuardado { Id = Guid.NewGuid().ToString("N"), NubeMiembro = "m1", Datos = new Perfil { Codigo = "DEMO1234" } };
+        var anterior = Almacen.Ajustes.Panel;
+        Almacen.Ajustes.Panel = Programa.Direccion(panel);
+        try
+        {
+            Nube.Anotar(perfil, new CambioNube { Tipo = "favorito", Clave = "movie:201" });
+            Nube.Anotar(perfil, new CambioNube { Tipo = "favorito", Clave = "movie:201", Borrar = true });
+            await Entorno.Esperar(() => Almacen.DelPerfil<EstadoNube>(perfil.Id, "nube.json").Pendientes.Count == 0);
+            Assert.Equal([false, true], llegados);
+        }
+        finally { Almacen.Ajustes.Panel = anterior; }
     }
 
     [Fact]
