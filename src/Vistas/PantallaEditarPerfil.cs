@@ -87,7 +87,7 @@ public sealed class PantallaEditarPerfil : UserControl
         {
             var datos = Perfil.DesdeUrl(_portal.Texto, _usuario!.Texto.Trim(), _clave!.Texto);
             // Otro portal u otro usuario: las listas guardadas eran del de antes; la próxima entrada las baja.
-            if (datos.UrlBase != perfil.Datos.UrlBase || datos.Usuario != perfil.Datos.Usuario)
+            if (_perfil != null && (datos.UrlBase != perfil.Datos.UrlBase || datos.Usuario != perfil.Datos.Usuario))
             {
                 Almacen.GuardarCatalogo(perfil.Id, new Catalogo());
                 Almacen.PrecargarCatalogo(perfil.Id);
