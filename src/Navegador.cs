@@ -47,12 +47,11 @@ public static class Navegador
     /// <returns>si había a dónde volver</returns>
     public static bool Atras()
     {
-        // With an empty stack, false is returned before the current screen is asked, so an overlay
-        // on the first screen does not get the back key.
-        if (_hueco == null || Pila.Count == 0) return false;
+        if (_hueco == null) return false;
 
-        // Pantallazos abiertos por encima: lo primero es cerrarlos.
+        // Pantallazos abiertos por encima: lo primero es cerrarlos, también en la primera pantalla.
         if (_hueco.Content is IPantallaConAtras arriba && arriba.ManejaAtras()) return true;
+        if (Pila.Count == 0) return false;
 
         UserControl anterior = Pila.Pop();
         _hueco.Content = anterior;
