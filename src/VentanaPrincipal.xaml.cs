@@ -109,10 +109,10 @@ public partial class VentanaPrincipal : Window
 
         // The bar stays hidden on the radio screen itself, since that screen already shows the
         // same controls.
-        BarraRadio.Visibility = hay && !enPantallaDeRadio ? Visibility.Visible : Visibility.Collapsed;
+        BarraRadio.Visibility = hay && !enPantallaDeRadio && !EnPip ? Visibility.Visible : Visibility.Collapsed;
 
-        // En la pantalla de mosaico el botón de pantalla completa se retira.
-        BotonPantallaCompleta.Visibility = Navegador.Actual is PantallaMosaico ? Visibility.Collapsed : Visibility.Visible;
+        // En la pantalla de mosaico y en la ventanita el botón de pantalla completa se retira.
+        BotonPantallaCompleta.Visibility = Navegador.Actual is PantallaMosaico || EnPip ? Visibility.Collapsed : Visibility.Visible;
 
         // Con la barra de radio a la vista, el botón se sube encima de ella.
         BotonPantallaCompleta.Margin = BarraRadio.Visibility == Visibility.Visible
@@ -279,8 +279,6 @@ public partial class VentanaPrincipal : Window
         }
 
         EnPip = activar;
-        // The bar is not refreshed on entry, because RefrescarRadio would show it again over the
-        // video.
         if (!activar) RefrescarRadio();   // vuelven la barra de radio y el botón
         CambioPip?.Invoke(activar);
     }
