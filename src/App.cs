@@ -78,7 +78,7 @@ public partial class App : Application
                 // The current process and copies with no main window yet are skipped; only the
                 // first copy that has a window is raised.
                 if (otra.Id == esta.Id || otra.MainWindowHandle == IntPtr.Zero) continue;
-                ShowWindow(otra.MainWindowHandle, 9);   // restaurar si estaba minimizada
+                if (IsIconic(otra.MainWindowHandle)) ShowWindow(otra.MainWindowHandle, 9);   // restaurar si estaba minimizada
                 SetForegroundWindow(otra.MainWindowHandle);
                 return;
             }
@@ -88,6 +88,7 @@ public partial class App : Application
 
     [DllImport("user32.dll")] private static extern bool SetForegroundWindow(IntPtr ventana);
     [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr ventana, int como);
+    [DllImport("user32.dll")] private static extern bool IsIconic(IntPtr ventana);
 
     private void AlFallar(object remitente, DispatcherUnhandledExceptionEventArgs e)
     {
