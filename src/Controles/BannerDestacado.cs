@@ -612,7 +612,7 @@ public sealed class BannerDestacado : Border
         if (_actual < 0 || _actual >= _ciclo.Count || _ciclo[_actual].Clave != elegida.Clave) return;
         // Se busca su subtítulo, si lo hay.
         var subtitulo = await Trailers.SubtituloAsync(url).ConfigureAwait(true);
-        if (!_vivo || _actual < 0 || _actual >= _ciclo.Count || _ciclo[_actual].Clave != elegida.Clave) return;
+        if (!_vivo || Actual()?.Clave != elegida.Clave) return;
         // The radio is checked again because it may have started during the awaits.
         var silenciado = _silencio || RadioServicio.Sonando;
         _trailer.Reproducir(url, silenciado, subtitulo);
@@ -639,7 +639,7 @@ public sealed class BannerDestacado : Border
             {
                 // Ya tardó y no trae imagen: la banda sigue como al acabarse el tráiler, si aún es su opción.
                 espera.Stop();
-                if (_actual >= 0 && _actual < _ciclo.Count && _ciclo[_actual].Clave == elegida.Clave) AlAcabarElTrailer();
+                if (Actual()?.Clave == elegida.Clave) AlAcabarElTrailer();
             }
         };
         espera.Start();
