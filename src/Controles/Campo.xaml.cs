@@ -84,8 +84,8 @@ public partial class Campo : UserControl
 
     private void AlPulsarOjo(object remitente, RoutedEventArgs e)
     {
-        // The flag flips before copying so the PasswordChanged raised by the write on line 90 sees
-        // hidden mode and copies the same text back.
+        // The flag flips before copying so the PasswordChanged raised by the write to
+        // EntradaClave.Password sees hidden mode and copies the same text back.
         _claveVisible = !_claveVisible;
         if (_claveVisible)
         {
