@@ -4,7 +4,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using AllTv.App.Controles;
 using AllTv.App.Nucleo;
-using AllTv.App.Vistas;
 using Media = System.Windows.Media;
 
 namespace AllTv.App.Vistas;
@@ -167,11 +166,10 @@ public partial class PantallaInicio : UserControl, IPantallaQueVuelve
         // With nothing typed, pressing search just puts the caret in the box instead of opening an
         // empty search.
         if (consulta.Length == 0) { Buscar.Focus(); return; }
-        // The query is kept before the box is emptied, because clearing the text fires TextChanged
-        // again. With an empty box that handler stops the timer and returns without searching.
-        string quedo = consulta;
+        // Clearing the text fires TextChanged again. With an empty box that handler stops the
+        // timer and returns without searching.
         Buscar.Text = "";
-        Navegador.Ir(new PantallaBusqueda(TipoContenido.Peliculas, quedo, true));
+        Navegador.Ir(new PantallaBusqueda(TipoContenido.Peliculas, consulta, true));
     }
 
     /// <summary>La rueda del ratón mueve la tira de categorías de lado en vez de la pantalla.</summary>
