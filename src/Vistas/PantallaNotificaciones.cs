@@ -156,7 +156,7 @@ public sealed class PantallaNotificaciones : UserControl
 
         // An alpha of 13/255 is about a 5% white fill, and 24/255 is about a 9% border, giving a
         // faint card on a dark background.
-        var tarjeta = new Border
+        return new Border
         {
             Background = new SolidColorBrush(Color.FromArgb(13, 255, 255, 255)),
             BorderBrush = new SolidColorBrush(Color.FromArgb(24, 255, 255, 255)),
@@ -168,6 +168,5 @@ public sealed class PantallaNotificaciones : UserControl
             HorizontalAlignment = HorizontalAlignment.Left,
             Child = cuerpo,
         };
-        return tarjeta;
     }
 }
