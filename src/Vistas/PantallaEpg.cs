@@ -20,7 +20,6 @@ public sealed class PantallaEpg : UserControl
     private readonly StackPanel _programas = new();
     private readonly ScrollViewer _scrollCanales;
     private List<Canal> _lista = [];
-    private string _categoria = "";
     private Canal? _elegido;
 
     public PantallaEpg()
@@ -62,7 +61,6 @@ public sealed class PantallaEpg : UserControl
     {
         var sesion = Sesion.Actual;
         if (sesion == null) return;
-        _categoria = categoria;
         foreach (TextBlock t in _categorias.Children)
             t.Background = (string)t.Tag == categoria ? new SolidColorBrush(Color.FromArgb(40, 255, 255, 255)) : Brushes.Transparent;
         _lista = Piezas.SinAdultos(sesion.SoloTelevision(), sesion.Catalogo.CategoriasLive, c => c.CategoriaId)

@@ -15,12 +15,9 @@ public partial class PantallaUsuarios : UserControl, IPantallaQueVuelve
     private static readonly Brush NombreTenue = new SolidColorBrush(Color.FromRgb(200, 204, 212));
     private static readonly Brush Gris = new SolidColorBrush(Color.FromRgb(138, 143, 152));
 
-    private readonly bool _esElInicio;
-
     public PantallaUsuarios(bool esElInicio = false)
     {
         InitializeComponent();
-        _esElInicio = esElInicio;
         if (esElInicio)
         {
             Cabecera.Visibility = Visibility.Collapsed;
